@@ -1,0 +1,10 @@
+namespace RemoteGameSample
+{
+  /// <summary>
+  /// Lets a control report whether it may currently be shown.
+  /// </summary>
+  public interface IWpfControl
+  {
+    bool CanShow { get; }
+  }
+}
