@@ -1,0 +1,13 @@
+using System;
+
+namespace Jalmevia.RemoteGaming
+{
+	public class RemoteGameException
+		: Exception
+	{
+		public RemoteGameException(String message)
+			: base(message)
+		{
+		}
+	}
+}
