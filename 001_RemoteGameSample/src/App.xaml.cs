@@ -67,7 +67,7 @@ namespace RemoteGameSample
       var startScreen = (StartScreen)lb.DataContext;
       int index = lb.SelectedIndex;
       if (index >= 0)
-        MainWindow._game.Request(new JoinMapRequest(index, startScreen.MapNames[index]), null);
+        RemoteGameSample.MainWindow._game.Request(new JoinMapRequest(index, startScreen.MapNames[index]), null);
     }
 
     /// <summary>

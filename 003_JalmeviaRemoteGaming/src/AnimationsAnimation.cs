@@ -5,24 +5,31 @@ namespace Jalmevia.RemoteGaming
 {
 	/// <summary>
 	/// An animation made of animations. Each Update advances every one of them by one step, in the order
-	/// they were added, and drops those that ended; one added during an Update runs in the same Update.
+	/// they were added, and drops those that ended.
 	/// </summary>
 	public sealed class AnimationsAnimation
 		: IDisposable
 	{
 		readonly List<IEnumerator<Boolean>> _animations = new List<IEnumerator<Boolean>>();
 
+		/// <summary>
+		/// Starts the animation at once: its first step runs now, the next ones with each Update.
+		/// </summary>
 		public void Add(IEnumerator<Boolean> animation)
 		{
-			this._animations.Add(animation);
+			if (animation.MoveNext())
+				this._animations.Add(animation);
+			else
+				animation.Dispose();
 		}
 
 		/// <summary>
-		/// Same as Add: every animation runs beside the others.
+		/// Adds an animation whose first step runs with the next Update, or with the current one when
+		/// called from an animation.
 		/// </summary>
 		public void AddAsParallel(IEnumerator<Boolean> animation)
 		{
-			this.Add(animation);
+			this._animations.Add(animation);
 		}
 
 		/// <summary>

@@ -178,7 +178,9 @@ namespace Jalmevia.RemoteGaming
 					this._sentId = this._id;
 					while (mustSend || this._requests.Count != 0 || this._requestResults.Count != 0)
 					{
-						if (this._requests.Count != 0)
+						// The client resolves the components a request names while reading it, before it
+						// adds the message's new components: a request waits for the next message.
+						if (this._requests.Count != 0 && info._addedComponents == null)
 							info._request = this._requests.Dequeue();
 						if (this._requestResults.Count != 0)
 						{
