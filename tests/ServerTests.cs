@@ -144,8 +144,13 @@ namespace RemoteGameSample.Tests
         [Fact]
         public void TheOwnersKeysDriveTheCarOverTheFinishLineToTheResults()
         {
+            // A car whose owner has left does not hold the results back.
+            var leaving = Connect();
+            Join(leaving, 0);
             var client = Connect();
             var car = StartRace(client);
+            Assert.Equal(2, Cars(client).Length);
+            leaving.Dispose();
             WaitUntil(() => Get<CommonResultScreen>(client) != null);
             Assert.Equal(1, car.Ranking);
             Assert.True(car.Position.X >= 740);
