@@ -238,7 +238,6 @@ namespace Jalmevia.RemoteGaming
 					RemoteGameRoom room = this._room;
 					context._lock = room == null ? null : room._RoomLock;
 					context._components = room == null ? null : room._components;
-					context._ownerId = this._id;
 					this._Receive((_ClientChangesInfo)reader.Deserialize(this._stream));
 				}
 			}

@@ -17,8 +17,8 @@ namespace Jalmevia.RemoteGaming.Internal
 	}
 
 	/// <summary>
-	/// What a component is written as; read back, it becomes the reader's component of the same id, or
-	/// null where there is none.
+	/// What a component is written as; read back, it becomes the reader's component of the same id.
+	/// Where there is none the read fails: BinaryFormatter takes no null from GetRealObject.
 	/// </summary>
 	[Serializable]
 	internal sealed class _ComponentReference
