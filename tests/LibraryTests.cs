@@ -75,6 +75,13 @@ namespace RemoteGameSample.Tests
                     Assert.True(answered.Wait(10000));
                     Assert.Equal(2, result);
                     Assert.False(client.WasDisposed);
+
+                    // Requests from several threads while the writer takes them: none is lost.
+                    for (var round = 1; round <= 10; round++)
+                    {
+                        Parallel.For(0, 4000, i => client.Request(new TestRequest()));
+                        WaitUntil(() => calls == 2 + round * 4000);
+                    }
                 }
             }
         }

@@ -608,10 +608,10 @@ namespace Jalmevia.RemoteGaming
 			RemoteGameProperty._propertiesLock.EnterReadLock();
 			try
 			{
-				Boolean everyComponentWasFound = true;
-
 				foreach (_ComponentChanges componentChanges in this._futureChanges)
 				{
+					Boolean everyComponentWasFound = true;
+
 					foreach (KeyValuePair<Int64, KeyValuePair<Int32, Object>[]> components in componentChanges._changes)
 					{
 						Int64 componentId = components.Key;
@@ -855,14 +855,17 @@ namespace Jalmevia.RemoteGaming
 
 					// Only one request is sent per message; if more are queued, the event is set
 					// again so the next pass sends the next one.
-					Int32 requestsCount = this._requests.Count;
-					if (requestsCount > 0)
+					lock (this.DisposeLock)
 					{
-						transactionRequest = this._requests.Dequeue();
+						Int32 requestsCount = this._requests.Count;
+						if (requestsCount > 0)
+						{
+							transactionRequest = this._requests.Dequeue();
 
-						// If there still are some more transactions, trigger the event again.
-						if (requestsCount > 1)
-							transactionEvent.Set();
+							// If there still are some more transactions, trigger the event again.
+							if (requestsCount > 1)
+								transactionEvent.Set();
+						}
 					}
 
 					// This happens when the component changes went by guaranteed UDP and there is
@@ -911,7 +914,15 @@ namespace Jalmevia.RemoteGaming
 		{
 			TcpWithUdpConnection connection = new TcpWithUdpConnection(host, port, false, 8192, 57);
 
-			this.Start(connection);
+			try
+			{
+				this.Start(connection);
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
 		}
 
 		/// <summary>
