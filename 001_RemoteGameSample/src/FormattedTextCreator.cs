@@ -19,8 +19,7 @@ namespace RemoteGameSample
 
     public static FormattedText Create(string text, int size, Brush brush)
     {
-      var txt = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _typeface, size, brush);
-      return txt;
+      return new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, _typeface, size, brush);
     }
   }
 }

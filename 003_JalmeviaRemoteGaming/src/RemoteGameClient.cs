@@ -168,9 +168,7 @@ namespace Jalmevia.RemoteGaming
 					// The deserializer reads the client id from the context, and it may change
 					// after each applied message, so it is refreshed before each read.
 					_remoteGameContext._ownerId = this._clientId;
-					Object o = bs.Deserialize(this._stream);
-
-					_ServerChangesInfo changes = (_ServerChangesInfo)o;
+					_ServerChangesInfo changes = (_ServerChangesInfo)bs.Deserialize(this._stream);
 					this._ApplyServerChanges(changes);
 				}
 			}
@@ -948,8 +946,7 @@ namespace Jalmevia.RemoteGaming
 
 				this._client = connection;
 
-				Stream s = this._client.Stream;
-				this._stream = s;
+				this._stream = this._client.Stream;
 				// The reader first blocks on DisposeLock in _Initialize until this method releases
 				// it.
 				UnlimitedThreadPool.Run(this._ClientReader);
