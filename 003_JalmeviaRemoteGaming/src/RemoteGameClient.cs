@@ -198,7 +198,7 @@ namespace Jalmevia.RemoteGaming
 				{
 					_ClientChangesInfo clientChanges = this._GetClientChanges();
 
-					// The TransactionClient was disposed.
+					// This client was disposed.
 					if (clientChanges == null)
 						return;
 
