@@ -1116,11 +1116,11 @@ namespace Jalmevia.RemoteGaming
 
 			// Actions are looked up by the request's exact runtime type, so a subclass request
 			// does not reach an action registered for its base type.
-			Func<RemoteGameRequest, Object> action2 = request => action((T)request);
+			Func<RemoteGameRequest, Object> untypedAction = request => action((T)request);
 
 			// Registering a second action for the same type throws from Dictionary.Add.
 			lock (this._registeredActions)
-				this._registeredActions.Add(typeof(T), action2);
+				this._registeredActions.Add(typeof(T), untypedAction);
 
 			return new _ClientUnregisterAction(this, typeof(T));
 		}
@@ -1146,10 +1146,10 @@ namespace Jalmevia.RemoteGaming
 			if (action == null)
 				throw new ArgumentNullException("action");
 
-			Func<RemoteGameRequest, Object> action2 = request => action();
+			Func<RemoteGameRequest, Object> untypedAction = request => action();
 
 			lock (this._registeredActions)
-				this._registeredActions.Add(typeof(T), action2);
+				this._registeredActions.Add(typeof(T), untypedAction);
 
 			return new _ClientUnregisterAction(this, typeof(T));
 		}
